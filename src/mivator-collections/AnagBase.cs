@@ -154,17 +154,16 @@ namespace Sydadex.Base.Collections
                     }
                 }
                 strbSQL.Append(") SELECT * FROM tmp");
+            }
 
-                if (!String.IsNullOrEmpty(Filter))
-                {
-                    strbSQL.Append(" WHERE " + Filter + " ");
-                }
+            if (!String.IsNullOrEmpty(Filter))
+            {
+                strbSQL.Append(" WHERE " + Filter + " ");
+            }
 
-                if (!String.IsNullOrEmpty(Sort))
-                {
-                    strbSQL.Append(" ORDER BY " + Sort + " ");
-                }
-
+            if (!String.IsNullOrEmpty(Sort))
+            {
+                strbSQL.Append(" ORDER BY " + Sort + " ");
             }
 
             return strbSQL.ToString();

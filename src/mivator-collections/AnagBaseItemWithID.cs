@@ -48,6 +48,11 @@ namespace Sydadex.Base.Collections
                 strbSQL.Append(" WHERE " + Filter);
             }
 
+            if (!string.IsNullOrEmpty(Sort))
+            {
+                strbSQL.Append(" ORDER BY " + Sort);
+            }
+
             return strbSQL.ToString();
         }
 

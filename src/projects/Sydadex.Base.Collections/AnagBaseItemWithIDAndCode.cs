@@ -27,7 +27,7 @@ namespace Sydadex.Base.Collections
 			else
 				strSql = string.Format("{0} = {1}", _TableField_Codice, Code);
 
-			return (Count(strSql) == 0);
+			return (Count(strSql) > 0);
 		}
 
 		protected bool  CheckUniqueItemCode(CodeType Code, IDType ItemID)
