@@ -172,13 +172,13 @@ namespace Sydadex.Base.Collections
         protected T GetItem<T>(IDType ID)
         {
             Log.WriteLog(Log.LevelType.Info, Log.LoggerType.None, $"{nameof(GetItem)}: {typeof(T)} {nameof(ID)} = {ID}");
-            return _DBConn.QueryFirstOrDefault<T>(string.Format(_strGetItemSql, ID));
+            return _DBConn.QueryFirstOrDefault<T>(_strGetItemSql, new { ID });
         }
 
         protected async Task<T> GetItemAsync<T>(IDType ID)
         {
             Log.WriteLog(Log.LevelType.Info, Log.LoggerType.None, $"{nameof(GetItemAsync)}: {typeof(T)} {nameof(ID)} = {ID}");
-            return await _DBConn.QueryFirstOrDefaultAsync<T>(string.Format(_strGetItemSql, ID));
+            return await _DBConn.QueryFirstOrDefaultAsync<T>(_strGetItemSql, new { ID });
         }
         private byte[] ConvertToByteArray(object obj)
         {
@@ -254,7 +254,7 @@ namespace Sydadex.Base.Collections
                     strb.Append(" " + strJoin);
                 }
             }
-            strb.Append(" WHERE " + _TableField_ID + " = {0}");
+            strb.Append(" WHERE " + _TableField_ID + " = @ID");
 
             _strGetItemSql = strb.ToString();
         }

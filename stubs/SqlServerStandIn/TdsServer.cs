@@ -1,7 +1,8 @@
 // Stand-in for Microsoft SQL Server, for the tests and the example only: it is not SQL Server.
 // It speaks the part of TDS that System.Data.SqlClient sends for plain text commands (PRELOGIN, LOGIN7,
-// SQL batch) on 127.0.0.1, accepts any login, and runs each batch in one in-memory SQLite database
-// shared by every connection. No encryption, RPC, transactions or attention.
+// SQL batch, and the sp_executesql RPC of a command with int, bigint or nvarchar parameters) on 127.0.0.1,
+// accepts any login, and runs each batch in one in-memory SQLite database shared by every connection.
+// No encryption, other RPC, transactions or attention.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -82,6 +83,7 @@ namespace SqlServerStandIn
 							0x12 => PreLoginReply(),
 							0x10 => LoginReply(),
 							0x01 => BatchReply(btMessage),
+							0x03 => RpcReply(btMessage),
 							_ => null
 						};
 						if (btReply == null)
@@ -145,6 +147,8 @@ namespace SqlServerStandIn
 					WriteBVarChar(bwToken, _ServerName);
 					bwToken.Write(new byte[] { 0x0F, 0x00, 0x07, 0xD0 });
 				});
+				// ENVCHANGE of the SQL collation, that SqlClient writes in its nvarchar parameters
+				WriteToken(bw, 0xE3, bwToken => bwToken.Write(new byte[] { 0x07, 0x05, 0x09, 0x04, 0xD0, 0x00, 0x34, 0x00 }));
 				WriteDone(bw, 0x0000, 0x00, 0);
 			});
 		}
@@ -171,7 +175,65 @@ namespace SqlServerStandIn
 		private byte[] BatchReply(byte[] Message)
 		{
 			int intHeadersLength = BitConverter.ToInt32(Message, 0);
-			string strSql = Encoding.Unicode.GetString(Message, intHeadersLength, Message.Length - intHeadersLength);
+			return SqlReply(Encoding.Unicode.GetString(Message, intHeadersLength, Message.Length - intHeadersLength), null);
+		}
+
+		/// <summary>Runs sp_executesql (ProcID 10), as SqlClient sends a command with parameters: the statement, their declarations, then their values by name.</summary>
+		private byte[] RpcReply(byte[] Message)
+		{
+			using (BinaryReader br = new BinaryReader(new MemoryStream(Message)))
+			{
+				br.ReadBytes(br.ReadInt32() - 4);
+				if (br.ReadUInt16() != 0xFFFF || br.ReadUInt16() != 10)
+					return ErrorReply("The stand-in runs no RPC but sp_executesql");
+				br.ReadUInt16();
+
+				List<object> listValues = new List<object>();
+				List<SqliteParameter> listParameters = new List<SqliteParameter>();
+				try
+				{
+					while (br.BaseStream.Position < Message.Length)
+					{
+						string strName = Encoding.Unicode.GetString(br.ReadBytes(br.ReadByte() * 2));
+						br.ReadByte();
+						listValues.Add(ReadValue(br));
+						if (listValues.Count > 2)
+							listParameters.Add(new SqliteParameter(strName, listValues[listValues.Count - 1]));
+					}
+				}
+				catch (NotSupportedException ex)
+				{
+					return ErrorReply(ex.Message);
+				}
+				return SqlReply((string)listValues[0], listParameters);
+			}
+		}
+
+		/// <returns>A parameter's value, from its TYPE_INFO and TYPE_VARBYTE</returns>
+		private static object ReadValue(BinaryReader Reader)
+		{
+			byte btType = Reader.ReadByte();
+			if (btType == 0x26)
+			{
+				Reader.ReadByte();
+				return Reader.ReadByte() switch
+				{
+					0 => DBNull.Value,
+					4 => Reader.ReadInt32(),
+					8 => Reader.ReadInt64(),
+					_ => throw new NotSupportedException("The stand-in takes no tinyint or smallint parameter")
+				};
+			}
+			if (btType != 0xE7 || Reader.ReadUInt16() == 0xFFFF)
+				throw new NotSupportedException($"The stand-in takes no parameter of TDS type 0x{btType:X2} nor nvarchar(max)");
+			Reader.ReadBytes(5);
+			ushort usLength = Reader.ReadUInt16();
+			return usLength == 0xFFFF ? DBNull.Value : Encoding.Unicode.GetString(Reader.ReadBytes(usLength));
+		}
+
+		private byte[] SqlReply(string Sql, List<SqliteParameter> Parameters)
+		{
+			string strSql = Sql;
 
 			// T-SQL's TOP, written only in the outermost SELECT, is SQLite's LIMIT
 			Match matTop = _regTop.Match(strSql);
@@ -183,11 +245,15 @@ namespace SqlServerStandIn
 				lock (_Db)
 				{
 					using (SqliteCommand cmd = new SqliteCommand(strSql, _Db))
-					using (SqliteDataReader dr = cmd.ExecuteReader())
 					{
-						if (dr.FieldCount == 0)
-							return Reply(bw => WriteDone(bw, 0x0010, 0x00, dr.RecordsAffected));
-						return ResultReply(dr);
+						if (Parameters != null)
+							cmd.Parameters.AddRange(Parameters);
+						using (SqliteDataReader dr = cmd.ExecuteReader())
+						{
+							if (dr.FieldCount == 0)
+								return Reply(bw => WriteDone(bw, 0x0010, 0x00, dr.RecordsAffected));
+							return ResultReply(dr);
+						}
 					}
 				}
 			}

@@ -4,6 +4,7 @@ using System.Data;
 using System.Threading.Tasks;
 
 using Sydadex.Base.Interfaces;
+using Sydadex.Base.Objects.Varie;
 using Sydadex.DB.SqlServer;
 using SqlServerStandIn;
 
@@ -19,6 +20,8 @@ CREATE TABLE Articoli (ID BIGINT PRIMARY KEY, Codice NVARCHAR(20), Descrizione N
 INSERT INTO Articoli VALUES (1, 'V01', 'Vite M4', 'V', x'01'), (2, 'D01', 'Dado M6', 'D', x'02'), (3, 'V02', 'Vite M3', 'V', x'03'),
 	(4, 'D02', 'Dado M5', 'D', x'04'), (5, 'R01', 'Rondella', NULL, NULL);
 CREATE VIEW vArticoli AS SELECT * FROM Articoli;
+CREATE TABLE Magazzini (ID NVARCHAR(10) PRIMARY KEY, Codice NVARCHAR(10), Descrizione NVARCHAR(50));
+INSERT INTO Magazzini VALUES ('M1', 'SEDE', 'Sede'), ('M2', 'ESTERNO', 'Esterno');
 CREATE TABLE DocTestate (ID BIGINT PRIMARY KEY, Numero INT, WSID NVARCHAR(40), TimeStampCol ROWVERSION);
 INSERT INTO DocTestate VALUES (10, 7, 'WS-A', x'0A'), (11, 8, 'WS-B', x'0B');
 CREATE TABLE DocRighe (IDTestata BIGINT, NumRiga INT, IDArticolo BIGINT, Quantita INT, TimeStampCol ROWVERSION);
@@ -106,6 +109,25 @@ INSERT INTO DocRighe VALUES (10, 1, 1, 5, x'A1'), (10, 2, 2, 3, x'A2');";
 		}
 
 		public bool UniqueCode(string Code, long ItemID)
+		{
+			return CheckUniqueItemCode(Code, ItemID);
+		}
+	}
+
+	/// <summary>A collection whose ID is text</summary>
+	public class Magazzini : AnagBaseItemWithIDAndCode<string, string>
+	{
+		public Magazzini(SqlServerRepository.DBParams DBParams)
+			: base(DBParams, "Magazzini", "Magazzini", "ID", "Codice", new[] { "ID" })
+		{
+		}
+
+		public ItemIDCodeDescr<string, string> Item(string ID)
+		{
+			return GetItem<ItemIDCodeDescr<string, string>>(ID);
+		}
+
+		public bool UniqueCode(string Code, string ItemID)
 		{
 			return CheckUniqueItemCode(Code, ItemID);
 		}

@@ -168,6 +168,8 @@ namespace Sydadex.Base.Collections.Tests
 					Assert.Equal("Dado M5", articolo.Descrizione);
 					Assert.Null(await articoli.ItemAsync(99));
 				}
+				using (Magazzini magazzini = new Magazzini(_DBParams))
+					Assert.Equal("Esterno", magazzini.Item("M2").Descrizione);
 			}
 			finally
 			{
@@ -205,6 +207,11 @@ namespace Sydadex.Base.Collections.Tests
 				Assert.False(articoli.UniqueCode("V01", 2));
 				Assert.False(articoli.UniqueCode("V01", -1));
 				Assert.True(articoli.UniqueCode("X99", -1));
+			}
+			using (Magazzini magazzini = new Magazzini(_DBParams))
+			{
+				Assert.True(magazzini.UniqueCode("SEDE", "M1"));
+				Assert.False(magazzini.UniqueCode("SEDE", "M2"));
 			}
 		}
 

@@ -39,11 +39,11 @@ namespace Sydadex.Base.Collections
 
 			if (Code is string)
 				strSql = "SELECT COUNT(*) FROM " + _TableName + " WHERE " + _TableField_Codice + " = '" + Code.ToString().Trim().Replace("'", "''") + "'"
-						 + ((Convert.ToInt64(ItemID) == -1) ? string.Empty : string.Format(" AND {0} <> {1}", _TableField_ID, ItemID));
+						 + ((ItemID == null || !(ItemID is string) && Convert.ToInt64(ItemID) == -1) ? string.Empty : string.Format(" AND {0} <> @ItemID", _TableField_ID));
 			else
-				strSql = string.Format("SELECT COUNT(*) FROM {0} WHERE {1} = {2}{3}", _TableName, _TableField_Codice, Code, ((Convert.ToInt64(ItemID) == -1) ? string.Empty : string.Format(" AND {0} <> {1}", _TableField_ID, ItemID)));
+				strSql = string.Format("SELECT COUNT(*) FROM {0} WHERE {1} = {2}{3}", _TableName, _TableField_Codice, Code, ((ItemID == null || !(ItemID is string) && Convert.ToInt64(ItemID) == -1) ? string.Empty : string.Format(" AND {0} <> @ItemID", _TableField_ID)));
 
-			return ((int) _MSSqlServer.ExecuteScalar(strSql, _DBConn) == 0);
+			return (_DBConn.ExecuteScalar<int>(strSql, new { ItemID }) == 0);
 		}
 
 		public IDType  GetItemID(CodeType Code)
