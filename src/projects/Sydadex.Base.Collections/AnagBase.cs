@@ -280,8 +280,7 @@ namespace Sydadex.Base.Collections
 
         protected List<T> GetItems<T>(IListFilter Filter = null, IListSort Sort = null)
         {
-            System.Collections.Generic.List<T> listItems = this._DBConn.Query<T>(sql: GetItemsSQL(Filter, Sort), buffered: true).ToList();
-            return listItems;
+            return this._DBConn.Query<T>(sql: GetItemsSQL(Filter, Sort), buffered: true).ToList();
         }
 
         protected async Task<List<T>> GetItemsAsync<T>(IListFilter Filter = null, IListSort Sort = null)
@@ -303,8 +302,8 @@ namespace Sydadex.Base.Collections
         {
             _DBParams = DBParams;
             this._DBConn = this._MSSqlServer.OpenDBConn(_DBParams,
-                                           ConnectionTimeout: (short)400,
-                                           CommandTimeout: (short)120);
+                                           ConnectionTimeout: 400,
+                                           CommandTimeout: 120);
 
             _TableName = TableName;
             _ViewName = ViewName;
