@@ -138,7 +138,7 @@ namespace Sydadex.Base.Collections
 			return colItems;
 		}	
 
-		private string	GetItemDesctSQL(string Filter, string Sort)
+		private string	GetItemDescrSQL(string Filter, string Sort)
 		{
 			var	sbSql= new StringBuilder("SELECT " + _TableField_ID + " AS ID, " + _TableField_Codice + " AS Codice, " + _TableField_Descrizione + " AS Descrizione FROM " + _ViewName);
 			if (!string.IsNullOrEmpty(Filter))
@@ -151,7 +151,7 @@ namespace Sydadex.Base.Collections
 
 		public List<ItemIDCodeDescr<IDType, CodeType>>	GetItemsIDCodeDescr(string Filter, string Sort)
 		{
-			return SqlMapper.Query<ItemIDCodeDescr<IDType, CodeType>>(_DBConn, GetItemDesctSQL(Filter, Sort)).ToList();
+			return SqlMapper.Query<ItemIDCodeDescr<IDType, CodeType>>(_DBConn, GetItemDescrSQL(Filter, Sort)).ToList();
 		}
 
 		public List<ItemIDCodeDescr<IDType, CodeType>>	GetItemsIDCodeDescr(IListFilter Filter = null, IListSort Sort = null)
@@ -161,7 +161,7 @@ namespace Sydadex.Base.Collections
 
 		private async Task<List<ItemIDCodeDescr<IDType, CodeType>>>	GetItemsIDCodeDescrAsync(string  Filter = null, string Sort = null)
 		{
-			var	coll = await _DBConn.QueryAsync<ItemIDCodeDescr<IDType, CodeType>>(GetItemDesctSQL(Filter, Sort));
+			var	coll = await _DBConn.QueryAsync<ItemIDCodeDescr<IDType, CodeType>>(GetItemDescrSQL(Filter, Sort));
 			return coll.ToList();
 		}
 
